@@ -387,7 +387,9 @@ public class Localization
 {
     private static Localization _instance;
     public static Localization instance => _instance ??= new Localization();
-    private readonly Dictionary<string, string> m_words = new Dictionary<string, string> { { "KEY_Use", "E" }, { "KEY_AltPlace", "Shift" }, { "piece_use", "Use" } };
+    private readonly Dictionary<string, string> m_words = new Dictionary<string, string> { { "KEY_Use", "E" }, { "KEY_AltPlace", "Shift" }, { "piece_use", "Use" },
+        { "biome_meadows", "Meadows" }, { "biome_swamp", "Swamp" }, { "biome_mountain", "Mountains" }, { "biome_blackforest", "Black Forest" },
+        { "biome_plains", "Plains" }, { "biome_ashlands", "Ashlands" }, { "biome_deepnorth", "Deep North" }, { "biome_ocean", "Ocean" }, { "biome_mistlands", "Mistlands" } };
 
     public void AddWord(string key, string value) => m_words[key] = value;
 

@@ -55,6 +55,8 @@ public static class GameAssets
         GameObject placeSound = Make("sfx_build_hammer_stone", typeof(ZSFX), typeof(AudioSource));
         GameObject pillar = Make("stone_pillar", typeof(ZNetView), typeof(Piece));
         pillar.GetComponent<Piece>().m_icon = Sprite.Create(new Texture2D(64, 64), new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f));
+        pillar.layer = LayerMask.NameToLayer("piece");
+        pillar.AddComponent<BoxCollider>().size = new Vector3(1f, 4f, 1f);
         pillar.GetComponent<Piece>().m_placeEffect.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = placeSound } };
         GameObject portal = Make("portal_wood", typeof(ZNetView), typeof(Piece), typeof(TeleportWorld));
         portal.GetComponent<Piece>().m_name = "$piece_portal";

@@ -10,7 +10,7 @@ public class LoadTests
     [Fact]
     public void PluginLoadsAndRegistersItsParts()
     {
-        Player player = GameHost.StartWorld();
+        Player player = World.Player;
         var plugin = GameHost.Plugin.GetComponent<PortalMonuments.PortalMonuments>();
         Assert.True(plugin.Config.ContainsKey("Portals", "DisablePortals"));
         Assert.Contains(player.m_buildPieces.m_pieces, p => p.name == "piece_portal_monument");

@@ -244,12 +244,12 @@ public class ZoneSystem : MonoBehaviour
             float distance = p.magnitude;
             if ((location.m_minDistance > 0f && distance < location.m_minDistance) || (location.m_maxDistance > 0f && distance > location.m_maxDistance)) continue;
             if ((location.m_biome & WorldGenerator.instance.GetBiome(p)) == 0) continue;
-            float altitude = WorldGenerator.instance.GetHeight(p.x, p.z) - WorldGenerator.WaterLevel;
+            p.y = WorldGenerator.instance.GetHeight(p.x, p.z);
+            float altitude = p.y - WorldGenerator.WaterLevel;
             if (altitude < location.m_minAltitude || altitude > location.m_maxAltitude) continue;
             WorldGenerator.instance.GetTerrainDelta(p, location.m_exteriorRadius, out float delta, out _);
             if (delta > location.m_maxTerrainDelta) continue;
             if (HaveLocationInRange(location.m_prefab.m_assetID, location.m_group, p, location.m_minDistanceFromSimilar, false)) continue;
-            p.y = WorldGenerator.instance.GetHeight(p.x, p.z);
             RegisterLocation(location, p, false);
             placed++;
         }

@@ -420,7 +420,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        internal bool m_awoken;
+        [NonSerialized] internal bool m_awoken;
 
         internal void Wake()
         {

@@ -63,6 +63,15 @@ internal static class World
         return WalkTo(Home);
     }
 
+    /// A new monument built at the spot, with the player standing on it.
+    public static PortalMonument Build(Vector2 spot)
+    {
+        Assert.True(Player.BuildAt(MonumentPiece.PieceName, spot.x, spot.y));
+        return WalkTo(spot);
+    }
+
+    public static string Localize(string text) => Localization.instance.Localize(text);
+
     public static string Id(PortalMonument monument) => monument.GetComponent<ZNetView>().GetZDO().GetString(PortalMonument.IdKey, "");
 
     /// Walks to the monument and uses it when this player hasn't found it yet.

@@ -145,4 +145,60 @@ public class UseTests
             World.Set("Portal Monument", "NoMapMode", "false");
         }
     }
+
+    [Fact]
+    public void MapPinsFollowFoundAndSharedMonuments()
+    {
+        Vector2 spot = World.Home + new Vector2(-48f, 0f);
+        World.Build(spot);
+        World.Use();
+        GameHost.Step(90);
+        Assert.NotNull(PinAt(spot, Minimap.PinType.None));
+        long world = ZNet.m_worldUID;
+        try
+        {
+            // In another world's player data this monument was not found, but it stays activated.
+            ZNet.m_worldUID = world + 1;
+            GameHost.Step(90);
+            Assert.NotNull(PinAt(spot, Minimap.PinType.None));
+            World.Set("Multiplayer", "SharedActivation", "false");
+            GameHost.Step(90);
+            Assert.Null(PinAt(spot, Minimap.PinType.None));
+        }
+        finally
+        {
+            ZNet.m_worldUID = world;
+            World.Set("Multiplayer", "SharedActivation", "true");
+        }
+        World.Set("Portal Monument", "ShowOnMap", "false");
+        GameHost.Step(90);
+        Assert.Null(PinAt(spot, Minimap.PinType.None));
+        World.Set("Portal Monument", "ShowOnMap", "true");
+        GameHost.Step(90);
+        Assert.NotNull(PinAt(spot, Minimap.PinType.None));
+    }
+
+    [Fact]
+    public void DiscoveryIsKeptPerWorldInThePlayersData()
+    {
+        Vector2 spot = World.Home + new Vector2(-48f, 16f);
+        PortalMonument monument = World.Build(spot);
+        World.Use();
+        Assert.Contains(World.Id(monument) + "@" + Mathf.RoundToInt(spot.x) + ",",
+            World.Player.m_customData["PortalMonuments.Discovered." + ZNet.m_worldUID]);
+        long world = ZNet.m_worldUID;
+        World.Set("Multiplayer", "SharedActivation", "false");
+        try
+        {
+            ZNet.m_worldUID = world + 2;
+            Assert.False(MonumentDiscovery.IsDiscovered(World.Id(monument)));
+            Assert.EndsWith(World.Localize("$portal_monument_activate"), monument.GetHoverText());
+        }
+        finally
+        {
+            ZNet.m_worldUID = world;
+            World.Set("Multiplayer", "SharedActivation", "true");
+        }
+        Assert.True(MonumentDiscovery.IsDiscovered(World.Id(monument)));
+    }
 }

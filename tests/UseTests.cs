@@ -67,6 +67,8 @@ public class UseTests
         Assert.Equal(Minimap.MapMode.Small, Minimap.instance.m_mode);
         Assert.True(MonumentDust.Active);
         GameHost.Step(10);
+        Assert.NotNull(GameObject.Find("PortalMonumentsDust"));
+        Assert.NotNull(GameObject.Find("PortalMonumentsFlash"));
         Assert.False(player.TakeInput());
         float health = player.m_health;
         player.RPC_Damage(0, new HitData { m_damage = 10f });
@@ -74,6 +76,8 @@ public class UseTests
         World.Travel();
         Assert.True(World.DistanceTo(to) < 1f);
         Assert.True(player.TakeInput());
+        Assert.Null(GameObject.Find("PortalMonumentsDust"));
+        Assert.Null(GameObject.Find("PortalMonumentsFlash"));
 
         World.Set("Portal Monument", "NoMapMode", "true");
         try

@@ -31,6 +31,7 @@ internal static class World
     /// A line typed into the game's console; returns what it printed.
     public static string Console(string line)
     {
+        _ = Player;
         int before = Terminal.instance.m_output.Count;
         Terminal.instance.TryRunCommand(line);
         GameHost.Step(2);

@@ -205,4 +205,34 @@ public class UseTests
         }
         Assert.True(MonumentDiscovery.IsDiscovered(World.Id(monument)));
     }
+
+    [Fact]
+    public void ListShowsNamesOverBiomesAndSortsTrailingNumbers()
+    {
+        string[] names = { "Stop #10", "stop #9", "Alpha" };
+        World.Set("Portal Monument", "NoMapMode", "true");
+        try
+        {
+            for (int i = 0; i < names.Length; i++)
+            {
+                World.Build(World.Home + new Vector2(32f, 16f * i + 32f));
+                World.Use();
+                World.Use(alt: true);
+                TextInput.instance.Submit(names[i]);
+            }
+            World.Build(World.Home + new Vector2(32f, 80f));
+            World.Use();
+            World.Use();
+            var buttons = ListButtons().Where(b => names.Contains(b.transform.Find("Label").GetComponent<Text>().text)).ToList();
+            Assert.Equal(new[] { "Alpha", "stop #9", "Stop #10" }, buttons.Select(b => b.transform.Find("Label").GetComponent<Text>().text));
+            Assert.StartsWith(World.Localize("$biome_meadows") + " #", buttons[0].transform.Find("Subtitle").GetComponent<Text>().text);
+            ZInput.Press("Escape");
+            GameHost.Step(2);
+            Assert.Null(GameObject.Find("PortalMonumentsList"));
+        }
+        finally
+        {
+            World.Set("Portal Monument", "NoMapMode", "false");
+        }
+    }
 }

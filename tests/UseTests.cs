@@ -88,7 +88,7 @@ public class UseTests
             back.onClick.Invoke();
             World.Travel();
             Assert.Null(GameObject.Find("PortalMonumentsList"));
-            Assert.True(MonumentSync.GetList().Values.Any(m => Vector3.Distance(m.Position, player.transform.position) < 1f));
+            Assert.Contains(MonumentSync.GetList().Values, m => Vector3.Distance(m.Position, player.transform.position) < 1f);
         }
         finally
         {

@@ -59,7 +59,7 @@ namespace PortalMonuments
             finally
             {
                 RenderTexture.active = previous;
-                if (target != null) target.Release();
+                if (target != null) Object.Destroy(target);
                 if (cameraObject != null) Object.DestroyImmediate(cameraObject);
                 if (copy != null) Object.DestroyImmediate(copy);
             }

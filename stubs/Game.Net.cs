@@ -246,11 +246,11 @@ public class ZNet : MonoBehaviour
             m_outbox.Remove(message);
             bool toServer = !m_isServer && message.target == ServerUID;
             bool wasServer = m_isServer;
-            if (toServer) m_isServer = true;
+            m_isServer = toServer || (m_isServer && message.target == ZDOMan.GetSessionID());
             try
             {
-                IEnumerator handler = toServer || (m_isServer && message.target == ZDOMan.GetSessionID())
-                    ? message.rpc.m_server(m_isServer ? 2 : ServerUID, message.package)
+                IEnumerator handler = m_isServer
+                    ? message.rpc.m_server(2, message.package)
                     : message.rpc.m_client(ServerUID, message.package);
                 while (handler.MoveNext()) { }
             }

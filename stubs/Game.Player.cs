@@ -307,7 +307,10 @@ public class EnvMan : MonoBehaviour
 {
     public static EnvMan instance;
     public float m_dayFraction = 0.5f;
+    /// Seconds of a whole day: the day fraction moves on with the frame loop's time.
+    public float m_dayLengthSec = 600f;
     private void Awake() => instance = this;
+    private void Update() => m_dayFraction = (m_dayFraction + Time.deltaTime / m_dayLengthSec) % 1f;
     public float GetDayFraction() => m_dayFraction;
 }
 
@@ -389,7 +392,8 @@ public class Localization
     public static Localization instance => _instance ??= new Localization();
     private readonly Dictionary<string, string> m_words = new Dictionary<string, string> { { "KEY_Use", "E" }, { "KEY_AltPlace", "Shift" }, { "piece_use", "Use" },
         { "biome_meadows", "Meadows" }, { "biome_swamp", "Swamp" }, { "biome_mountain", "Mountains" }, { "biome_blackforest", "Black Forest" },
-        { "biome_plains", "Plains" }, { "biome_ashlands", "Ashlands" }, { "biome_deepnorth", "Deep North" }, { "biome_ocean", "Ocean" }, { "biome_mistlands", "Mistlands" } };
+        { "biome_plains", "Plains" }, { "biome_ashlands", "Ashlands" }, { "biome_deepnorth", "Deep North" }, { "biome_ocean", "Ocean" }, { "biome_mistlands", "Mistlands" },
+        { "msg_invalidplacement", "This can't be placed here" }, { "msg_noteleport", "Something you carry can't go through" } };
 
     public void AddWord(string key, string value) => m_words[key] = value;
 
@@ -450,6 +454,12 @@ public class Minimap : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetMapMode(MapMode mode) => m_mode = mode;
+
+    /// Escape or the map key closes the large map.
+    private void Update()
+    {
+        if (m_mode == MapMode.Large && (ZInput.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("Map"))) SetMapMode(MapMode.Small);
+    }
 
     private Vector3 Center => Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
 

@@ -66,7 +66,7 @@ namespace UnityEngine
         internal MinMaxGradient m_colorOverLifetime = Color.white, m_colorBySpeed = Color.white, m_trailLifetime = Color.white, m_trailColor = Color.white;
         private readonly List<float> m_ages = new List<float>();
         private float m_emitDebt;
-        private bool m_started;
+        [System.NonSerialized] private bool m_awoken;
 
         public int particleCount => m_ages.Count;
         public bool isPlaying => m_playing;
@@ -79,12 +79,19 @@ namespace UnityEngine
         public ColorBySpeedModule colorBySpeed => new ColorBySpeedModule(this);
         public TrailModule trails => new TrailModule(this);
 
-        public void Play() { m_playing = true; m_started = true; }
+        public void Play() => m_playing = true;
+
+        /// The first time its object is active: playOnAwake starts the system.
+        internal void Wake()
+        {
+            if (m_awoken) return;
+            m_awoken = true;
+            if (m_playOnAwake) Play();
+        }
 
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
         {
             m_playing = false;
-            m_started = true;
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) Clear();
         }
 
@@ -92,7 +99,6 @@ namespace UnityEngine
 
         internal void Simulate(float dt)
         {
-            if (!m_started && m_playOnAwake) Play();
             float life = m_startLifetime.Mean;
             for (int i = 0; i < m_ages.Count; i++) m_ages[i] += dt;
             m_ages.RemoveAll(age => age >= life);

@@ -172,7 +172,10 @@ namespace UnityEngine
             if (!activeInHierarchy) return;
             foreach (GameObject g in Tree().ToArray())
                 if (g.activeInHierarchy)
+                {
                     foreach (MonoBehaviour b in g.m_components.OfType<MonoBehaviour>().ToArray()) b.Wake();
+                    foreach (ParticleSystem p in g.m_components.OfType<ParticleSystem>()) p.Wake();
+                }
         }
 
         private void Attach(Component c)
@@ -199,6 +202,7 @@ namespace UnityEngine
             if (c is ParticleSystem && GetComponent<ParticleSystemRenderer>() == null) AddComponent<ParticleSystemRenderer>();
             if ((c is UI.Graphic || c is Canvas) && !(transform is RectTransform)) AddComponent(typeof(RectTransform));
             if (c is MonoBehaviour b && activeInHierarchy) b.Wake();
+            if (c is ParticleSystem p && activeInHierarchy) p.Wake();
             return c;
         }
 
@@ -720,8 +724,6 @@ namespace UnityEngine
             this.height = height;
             m_pixels = new Color[width * height];
         }
-
-        public void Release() { }
     }
 
     public class Sprite : Object

@@ -37,18 +37,17 @@ public class SyncTests
             Assert.Equal(spot.x, MonumentSync.GetList()[id].Position.x, 0.01f);
             Assert.Equal("Lake", MonumentSync.GetName(id));
 
-            // The server renames it and tells its clients.
+            // With the client's list open, the server renames it and tells its clients: the
+            // client hears its list is outdated and asks again.
+            World.Use();
             ZNet.m_isServer = true;
             ZNet.instance.AddPeer(client);
             monument.SetText("Fjord");
             GameHost.Step(40);
             ZNet.m_isServer = false;
-            Assert.False(MonumentSync.IsCurrent);
-            Assert.Equal("Lake", MonumentSync.GetName(id));
-            MonumentSync.Request();
-            GameHost.Step(3);
             Assert.True(MonumentSync.IsCurrent);
             Assert.Equal("Fjord", MonumentSync.GetName(id));
+            MonumentTeleport.CloseList();
 
             // Destroyed on the server, it leaves the registry.
             ZNet.m_isServer = true;

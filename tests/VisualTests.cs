@@ -23,6 +23,8 @@ public class VisualTests
         AudioSource hum = monument.GetComponentInChildren<AudioSource>();
         Assert.False(pattern.gameObject.activeSelf);
         Assert.True(beam.Wanted);
+        GameHost.Step(30);
+        Assert.True(beam.GetComponentInChildren<ParticleSystem>().particleCount > 0);
         Assert.False(hum.isPlaying);
 
         World.Use();

@@ -1,7 +1,7 @@
 /*
  * Builds and animates a glowing beam over a monument. Create assembles an inactive object tree
  * with a generated column mesh, a mote particle system and this component, and every beam shares
- * the same two materials. Awake runs once the object is activated: it finds those children by name
+ * one mesh and two materials. Awake runs once the object is activated: it finds those children by name
  * and copies the mesh so this beam can edit it alone. Each LateUpdate moves a fade level toward
  * the Wanted state and the beam setting, scales the column by camera distance, rewrites vertex
  * alphas by viewing angle and pushes tint and texture scroll through a property block. Gone tells
@@ -63,6 +63,7 @@ namespace PortalMonuments
         // Shared by every monument so they needn't each keep materials and textures alive.
         private static Material _columnMaterial;
         private static Material _moteMaterial;
+        private static Mesh _columnMesh; // the source that each beam's Awake copies
         /// <summary>
         /// Set only after both textures are assigned; it stays false if an Awake runs before Create
         /// has made the materials, so a later Awake tries again.
@@ -115,9 +116,10 @@ namespace PortalMonuments
             }
             GameObject columnObject = new GameObject(ColumnName);
             columnObject.transform.SetParent(beam.transform, false);
-            // Each call builds a fresh mesh; Awake later replaces it on the filter with its own
-            // copy.
-            columnObject.AddComponent<MeshFilter>().sharedMesh = CreateColumnMesh();
+            // The first call builds the mesh and later calls share it; Awake later replaces it on
+            // the filter with its own copy.
+            if (_columnMesh == null) _columnMesh = CreateColumnMesh();
+            columnObject.AddComponent<MeshFilter>().sharedMesh = _columnMesh;
             MeshRenderer columnRenderer = columnObject.AddComponent<MeshRenderer>();
             columnRenderer.sharedMaterial = _columnMaterial;
             columnRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;

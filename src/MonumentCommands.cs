@@ -61,9 +61,10 @@ internal static class MonumentCommands
     /// </summary>
     private static readonly AccessTools.FieldRef<ZoneSystem, Coroutine> GeneratingNow = AccessTools.FieldRefAccess<ZoneSystem, Coroutine>("m_generateLocationsCoroutine");
     /// <summary>
-    /// True only while RunGenerate is between its start and the end of the generator.
+    /// Set to the world's zone system only while RunGenerate is between its start and the end of
+    /// the generator; a world that was left reads as null, as leaving stops the coroutine.
     /// </summary>
-    private static bool _generating;
+    private static ZoneSystem _generating;
     private static ZRpc _remoteSender; // non-null while handling a command from another player (a dedicated server)
 
     // How close to a monument counts as "standing at it" for pm_remove.
@@ -178,16 +179,23 @@ internal static class MonumentCommands
 
     private static IEnumerator RunGenerate(Terminal.ConsoleEventArgs args, ZoneSystem zoneSystem, ZoneSystem.ZoneLocation location, ZRpc sender)
     {
-        _generating = true;
+        _generating = zoneSystem;
         // Counting before and after gives the number added: 40 planned before and 52 after reports
         // "added 12".
         int before = MonumentLocation.GetInstances(zoneSystem).Count;
         // Applies the monument settings to the location before the game's generator reads it.
         MonumentLocation.ApplyConfig(location);
-        // Runs the game's own time-sliced location generation for just the monument location.
-        yield return (IEnumerator)GenerateOne.Invoke(zoneSystem, [location, Stopwatch.StartNew(), new ZPackage()]);
-
-        _generating = false;
+        // Runs the game's own time-sliced location generation for just the monument location,
+        // one step at a time, so the flag also drops when the generator throws.
+        IEnumerator generate = (IEnumerator)GenerateOne.Invoke(zoneSystem, [location, Stopwatch.StartNew(), new ZPackage()]);
+        try
+        {
+            while (generate.MoveNext()) yield return generate.Current;
+        }
+        finally
+        {
+            _generating = null;
+        }
         int added = MonumentLocation.GetInstances(zoneSystem).Count - before;
         // Positions are only resent when at least one monument was added.
         if (added > 0)

@@ -78,9 +78,11 @@ namespace PortalMonuments
             }
             // Set before CanTravel because CanTravel reads it; a refusal leaves any earlier view
             // as it was and shows the item message.
+            bool earlierAllowsAll = _sourceAllowsAll;
             _sourceAllowsAll = allItemsAllowed;
             if (Player.m_localPlayer != null && !CanTravel(Player.m_localPlayer))
             {
+                _sourceAllowsAll = earlierAllowsAll;
                 return;
             }
 

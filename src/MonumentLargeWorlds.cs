@@ -24,7 +24,7 @@ namespace PortalMonuments
         /// <summary>How many monuments the last generation placed past 10000 m.</summary>
         public static int LastAdded;
 
-        private static bool _generating;
+        private static ZoneSystem _generating; // null, also once its world was left mid-run
 
         /// <summary>
         /// The configured radius, or the distance past 10000 m at which land ends in every
@@ -62,10 +62,10 @@ namespace PortalMonuments
             typeof(ZoneSystem.ZoneLocation), typeof(Stopwatch), typeof(ZPackage))]
         private static class WidenGeneration
         {
-            private static void Prefix(ZoneSystem.ZoneLocation location)
+            private static void Prefix(ZoneSystem __instance, ZoneSystem.ZoneLocation location)
             {
                 if (!MonumentLocation.IsOurs(location)) return;
-                _generating = true;
+                _generating = __instance;
                 LastRadius = WorldRadius();
                 LastAdded = 0;
             }
@@ -90,7 +90,7 @@ namespace PortalMonuments
                 }
                 finally
                 {
-                    _generating = false;
+                    _generating = null;
                 }
             }
         }

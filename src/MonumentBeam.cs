@@ -484,7 +484,7 @@ namespace PortalMonuments
         /// </summary>
         private static readonly float[] Rows = new[]
         {
-            0f, 0.3f, 1f, 2.5f, 5f, 9f, 15f, 23f, 32f, 42f, 52f, 61f, 70f
+            0f, 0.3f, 1f, 2.5f, 5f, 9f, 15f, 23f, 32f, 42f, 52f, 61f, Height
         };
     }
 }

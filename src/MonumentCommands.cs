@@ -205,7 +205,7 @@ internal static class MonumentCommands
 
         // The suffix appears only when the last generated radius exceeds 10000 m. For example, a
         // radius of 14321.6 rounds to "about 14322 m".
-        string range = MonumentLargeWorlds.LastRadius > 10000f
+        string range = MonumentLargeWorlds.LastRadius > MonumentLargeWorlds.VanillaRadius
             ? " (" + MonumentLargeWorlds.LastAdded + " past the vanilla world edge; world reaches about " + Mathf.RoundToInt(MonumentLargeWorlds.LastRadius) + " m)"
             : "";
         Print(args, "Portal Monuments: added " + added + range + ". " + MonumentLocation.Summary(zoneSystem) + ". They're saved with the next world save.", sender);

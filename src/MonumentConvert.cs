@@ -27,7 +27,7 @@ internal static class MonumentConvert
         }
 
         ZDO zdo = nview.GetZDO();
-        if (Utils.GetPrefabName(old.gameObject) != "PortalMonument_Core")
+        if (Utils.GetPrefabName(old.gameObject) != MonumentCore.PrefabName)
         {
             yield break; // only the plain core monument converts
         }
@@ -45,7 +45,7 @@ internal static class MonumentConvert
             case Heightmap.Biome.AshLands:
             case Heightmap.Biome.DeepNorth:
                 // The prefab is looked up by the stable hash of its name.
-                GameObject stonePrefab = ZNetScene.instance.GetPrefab(StringExtensionMethods.GetStableHashCode("PortalMonument_GraustenCore"));
+                GameObject stonePrefab = ZNetScene.instance.GetPrefab(MonumentCore.GraustenPrefabName.GetStableHashCode());
                 if (stonePrefab == null)
                 {
                     yield break; // the Grausten prefab isn't registered

@@ -41,7 +41,7 @@ namespace PortalMonuments
         // concentric tiers around the dais, from the inside out
         private static readonly Ring[] Rings = new Ring[] {
             new Ring(DaisRadius, 1.75f, 0.16f),
-            new Ring(1.75f, 2.3f, 0.08f), // = Footprint
+            new Ring(1.75f, FootprintRadius, 0.08f),
         };
 
         /// <summary>
@@ -89,7 +89,8 @@ namespace PortalMonuments
         /// </summary>
         private const float Gap = 0.025f;
         /// <summary>
-        /// Tier colliders start this far below the root, so they reach slightly into the ground.
+        /// Tier colliders start this far below the root, so they reach slightly into the ground;
+        /// curbs, the centre stone and the grout reach down as far.
         /// </summary>
         private const float Sink = 0.05f;
 
@@ -238,9 +239,9 @@ namespace PortalMonuments
             Material grout = new Material(stone);
             grout.SetColor("_Color", new Color(0.3f, 0.3f, 0.32f));
 
-            float floorTop = 0.24f;
+            float floorTop = DaisTop;
             // Curbs, the centre stone and the grout reach down to here, just below the ground.
-            float bottom = -0.05f;
+            float bottom = -Sink;
 
             MeshBuilder plainStones = new MeshBuilder();
             MeshBuilder crackedStones = new MeshBuilder();
@@ -298,7 +299,7 @@ namespace PortalMonuments
                     FootprintRadius, rowTop, rowBottom, FoundationLengthMin, FoundationLengthMax, foundationRandom, true);
             }
             // grout fill behind the foundation stones
-            groutBuilder.AddSectorRing(0f, outerFoundation - CurbRaise, bottom, -1f, 0f,
+            groutBuilder.AddSectorRing(0f, outerFoundation - CurbRaise, bottom, -FoundationDepth, 0f,
                 Mathf.PI * 2f, 64, null, true);
             Material foundationMat = new Material(stone);
             Color foundationColor = stone.color * FoundationShade;
@@ -368,7 +369,7 @@ namespace PortalMonuments
         /// </summary>
         private static void AddGrout(MeshBuilder grout, float radius, float top)
         {
-            grout.AddSectorRing(0f, radius - CurbRaise, top - 0.015f, -0.05f, 0f, Mathf.PI * 2f, 64, null);
+            grout.AddSectorRing(0f, radius - CurbRaise, top - 0.015f, -Sink, 0f, Mathf.PI * 2f, 64, null);
         }
 
         /// <summary>
@@ -399,9 +400,9 @@ namespace PortalMonuments
                 layer = LayerMask.NameToLayer("piece"),
             };
             colliderObject.transform.SetParent(root.transform, false);
-            colliderObject.transform.localPosition = new Vector3(0f, -1f, 0f);
+            colliderObject.transform.localPosition = new Vector3(0f, -FoundationDepth, 0f);
             MeshCollider collider = colliderObject.AddComponent<MeshCollider>();
-            collider.sharedMesh = CreateCylinder(FootprintRadius, 0.95f, 32);
+            collider.sharedMesh = CreateCylinder(FootprintRadius, FoundationDepth - Sink, 32);
             collider.convex = true;
         }
 

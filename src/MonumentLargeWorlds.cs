@@ -14,7 +14,7 @@ namespace PortalMonuments
 {
     internal static class MonumentLargeWorlds
     {
-        private const float VanillaRadius = 10000f;
+        public const float VanillaRadius = 10000f;
         private const float ProbeStep = 250f;
         private const float ProbeLimit = 100000f;
         private const int ProbeDirections = 16;

@@ -173,8 +173,8 @@ namespace PortalMonuments
         /// </summary>
         public static void Create(GameObject core, GameObject graustenCore)
         {
-            CreateContainer(LocationName, "PortalMonument_Core", core, true);
-            CreateContainer(GraustenLocationName, "PortalMonument_GraustenCore", graustenCore, false);
+            CreateContainer(LocationName, MonumentCore.PrefabName, core, true);
+            CreateContainer(GraustenLocationName, MonumentCore.GraustenPrefabName, graustenCore, false);
         }
 
         /// <summary>
@@ -655,15 +655,14 @@ namespace PortalMonuments
             // A wider 7 x 7 grid in 2 m steps, reaching 6 m out on each side, is checked with
             // IsLavaPreHeightmap. Any single hit rejects the spot.
             const int steps = 7;
-            const float coverRadius = 6f;
             for (int z = 0; z < steps; z++)
             {
                 for (int x = 0; x < steps; x++)
                 {
                     Vector3 sample = new Vector3(
-                        p.x + (x / ((steps - 1) / 2.0f) - 1.0f) * coverRadius,
+                        p.x + (x / ((steps - 1) / 2.0f) - 1.0f) * LavaCheckRadius,
                         0.0f,
-                        p.z + (z / ((steps - 1) / 2.0f) - 1.0f) * coverRadius);
+                        p.z + (z / ((steps - 1) / 2.0f) - 1.0f) * LavaCheckRadius);
                     if (ZoneSystem.IsLavaPreHeightmap(sample, LavaThreshold))
                     {
                         return false;

@@ -75,9 +75,9 @@ namespace PortalMonuments
             // second time.
             PrefabManager.OnVanillaPrefabsAvailable -= Build;
 
-            GameObject core = MonumentCore.Create("PortalMonument_Core", false);
+            GameObject core = MonumentCore.Create(MonumentCore.PrefabName, false);
             PrefabManager.Instance.AddPrefab(new CustomPrefab(core, false));
-            GameObject graustenCore = MonumentCore.Create("PortalMonument_GraustenCore", true);
+            GameObject graustenCore = MonumentCore.Create(MonumentCore.GraustenPrefabName, true);
             PrefabManager.Instance.AddPrefab(new CustomPrefab(graustenCore, false));
 
             // The world-generated monuments use the same cores (see MonumentLocation.cs).

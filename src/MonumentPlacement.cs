@@ -26,7 +26,7 @@ namespace PortalMonuments
                 {
                     return;
                 }
-                Transform fcTrans = ___m_placementGhost.transform.Find("FoundationCollider");
+                Transform fcTrans = ___m_placementGhost.transform.Find(MonumentCore.FoundationColliderName);
                 Collider fc = fcTrans != null ? fcTrans.GetComponent<Collider>() : null;
                 if (fc != null) fc.enabled = false;
             }
@@ -80,8 +80,8 @@ namespace PortalMonuments
 
                 float low = float.MaxValue;
                 float high = float.MinValue;
-                // Samples lie within 2.3 m of the ghost's centre.
-                float radius = 2.3f;
+                // Samples lie within the footprint, 2.3 m of the ghost's centre.
+                float radius = MonumentCore.FootprintRadius;
                 for (int x = 0; x < GridPoints; x++)
                 {
                     for (int z = 0; z < GridPoints; z++)

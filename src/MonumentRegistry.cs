@@ -32,7 +32,7 @@ namespace PortalMonuments
         }
 
         // Prefab names of the world-generated and player-built monuments, and their hashes.
-        public static readonly string[] GeneratedPrefabs = new[] { "PortalMonument_Core", "PortalMonument_GraustenCore" };
+        public static readonly string[] GeneratedPrefabs = new[] { MonumentCore.PrefabName, MonumentCore.GraustenPrefabName };
         public static readonly string[] BuiltPrefabs = new[] { MonumentPiece.PieceName, MonumentPiece.GraustenPieceName };
         /// <summary>
         /// Stable hashes match the prefab hash that the game passes to AddIfPortal and returns from

@@ -56,8 +56,8 @@ namespace PortalMonuments
         {
             MonumentCore.EnsureTextures();
 
-            _pattern = transform.Find("FloorPattern")?.gameObject;
-            _light = transform.Find("BlueGlow")?.gameObject;
+            _pattern = transform.Find(MonumentCore.PatternName)?.gameObject;
+            _light = transform.Find(MonumentCore.LightName)?.gameObject;
             Light glowLight = _light != null ? _light.GetComponent<Light>() : null;
             if (glowLight != null) _lightIntensity = glowLight.intensity;
 
@@ -227,8 +227,8 @@ namespace PortalMonuments
             }
             else if (alt && MonumentSettings.NoMapActive)
             {
-                // Asks for up to 24 characters; the answer arrives through SetText.
-                TextInput.instance.RequestText(this, "$portal_monument_rename", 24);
+                // Asks for up to MaxLength characters; the answer arrives through SetText.
+                TextInput.instance.RequestText(this, "$portal_monument_rename", MonumentNames.MaxLength);
             }
             else
             {

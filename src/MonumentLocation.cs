@@ -126,10 +126,9 @@ namespace PortalMonuments
                 Admin(
                     "Place one monument near the spawn circle when the world is created.",
                     "Monument near spawn"));
-            // Defaults to the WaterLevel constant's value of 30 m. GetSpawnRange raises the
-            // minimum further when the circle's exterior radius plus the monument radius and gap
-            // is larger.
-            SpawnMinDistance = config.Bind("Generated Monuments", "SpawnMinDistance", WaterLevel,
+            // Defaults to 30 m. GetSpawnRange raises the minimum further when the circle's
+            // exterior radius plus the monument radius and gap is larger.
+            SpawnMinDistance = config.Bind("Generated Monuments", "SpawnMinDistance", 30f,
                 FileOnly(
                     "Minimum distance in meters from the spawn circle's center (always kept clear of the " +
                     "circle itself).",

@@ -302,16 +302,15 @@ namespace PortalMonuments
         private static Mesh CreateColumnMesh()
         {
             int ringVertices = Segments + 1;
-            // Despite its name, rowStart is the vertex count of one whole layer: 13 rows × 21 =
-            // 273.
-            int rowStart = Rows.Length * ringVertices;
+            // The vertex count of one whole layer: 13 rows × 21 = 273.
+            int layerVertices = Rows.Length * ringVertices;
 
             // Two layers give 546 vertices; the index array holds 2 × 12 × 20 × 6 = 2880 entries,
             // which is 960 triangles.
-            Vector3[] vertices = new Vector3[Layers.Length * rowStart];
+            Vector3[] vertices = new Vector3[Layers.Length * layerVertices];
             Vector3[] normals = new Vector3[vertices.Length];
             Vector2[] uvs = new Vector2[vertices.Length];
-            Vector2[] data = new Vector2[vertices.Length];
+            Vector2[] sharpness = new Vector2[vertices.Length];
             Color[] colors = new Color[vertices.Length];
             int[] indices = new int[Layers.Length * (Rows.Length - 1) * Segments * 6];
             int index = 0;
@@ -336,13 +335,13 @@ namespace PortalMonuments
 
                         // Vertices are laid out layer by layer, then ring by ring from the bottom,
                         // then around each ring.
-                        int i = l * rowStart + r * ringVertices + s;
+                        int i = l * layerVertices + r * ringVertices + s;
                         vertices[i] = radial * layer.Radius + Vector3.up * height;
                         normals[i] = radial;
                         // v counts repeats of StreakRepeat, reaching 8.75 at the 70 m crown.
                         uvs[i] = new Vector2((float)s / Segments * StreakAround, height / StreakRepeat);
                         // Only x is used; Awake reads it back as the per-vertex sharpness.
-                        data[i] = new Vector2(layer.Sharpness, 0f);
+                        sharpness[i] = new Vector2(layer.Sharpness, 0f);
                         // The outer layer's 0.35 strength makes it fainter by the same factor at
                         // every height.
                         colors[i] = new Color(1f, 1f, 1f, peakFade * layer.Strength);
@@ -353,7 +352,7 @@ namespace PortalMonuments
                 {
                     for (int s = 0; s < Segments; s++)
                     {
-                        int i0 = l * rowStart + r * ringVertices + s;
+                        int i0 = l * layerVertices + r * ringVertices + s;
                         // i1 is the same segment one ring up. Each quad between the two rings
                         // becomes two triangles, and s stops at Segments − 1 because i0 + 1 at s =
                         // 19 is already the duplicated seam vertex.
@@ -369,7 +368,7 @@ namespace PortalMonuments
             mesh.vertices = vertices;
             mesh.normals = normals;
             mesh.uv = uvs;
-            mesh.uv2 = data;
+            mesh.uv2 = sharpness;
             mesh.colors = colors;
             mesh.triangles = indices;
             mesh.RecalculateBounds();

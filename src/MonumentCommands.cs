@@ -78,27 +78,27 @@ internal static class MonumentCommands
         _ = new Terminal.ConsoleCommand(
             "pm_help",
             "Portal Monuments: list the Portal Monuments commands",
-            _ => Help(_));
+            args => Help(args));
         _ = new Terminal.ConsoleCommand(
             "pm_generate",
             "Portal Monuments: add generated monuments to unexplored areas of this world",
-            _ => Generate(_), onlyServer: true, remoteCommand: true);
+            args => Generate(args), onlyServer: true, remoteCommand: true);
         _ = new Terminal.ConsoleCommand(
             "pm_place",
             "[x z] Portal Monuments: place a generated monument here (or at x z)",
-            _ => Place(_), isCheat: true, onlyServer: true, remoteCommand: true);
+            args => Place(args), isCheat: true, onlyServer: true, remoteCommand: true);
         _ = new Terminal.ConsoleCommand(
             "pm_show",
             "Portal Monuments: show/hide every monument on the map",
-            _ => Show(_), isCheat: true, onlyServer: true);
+            args => Show(args), isCheat: true, onlyServer: true);
         _ = new Terminal.ConsoleCommand(
             "pm_remove",
             "Portal Monuments: remove the generated monument you're standing at",
-            _ => Remove(_), isCheat: true, onlyServer: true);
+            args => Remove(args), isCheat: true, onlyServer: true);
         _ = new Terminal.ConsoleCommand(
             "pm_count",
             "Portal Monuments: how many monuments this world has",
-            _ => Count(_), onlyServer: true, remoteCommand: true);
+            args => Count(args), onlyServer: true, remoteCommand: true);
     }
 
     /// <summary>
@@ -365,12 +365,12 @@ internal static class MonumentCommands
         // Keys are collected first because a Dictionary can't be changed while it is being
         // enumerated.
         List<Vector2s> keys = [];
-        foreach (KeyValuePair<Vector2s, ZoneSystem.LocationInstance> instance in zoneSystem.m_locationInstances)
+        foreach (KeyValuePair<Vector2s, ZoneSystem.LocationInstance> entry in zoneSystem.m_locationInstances)
         {
-            ZoneSystem.LocationInstance l = instance.Value;
-            if (MonumentLocation.IsOurs(l.m_location) && Utils.DistanceXZ(l.m_position, position) < RemoveReach)
+            ZoneSystem.LocationInstance instance = entry.Value;
+            if (MonumentLocation.IsOurs(instance.m_location) && Utils.DistanceXZ(instance.m_position, position) < RemoveReach)
             {
-                keys.Add(instance.Key);
+                keys.Add(entry.Key);
             }
         }
 
@@ -379,8 +379,8 @@ internal static class MonumentCommands
             zoneSystem.m_locationInstances.Remove(key);
         }
 
-        bool IsOurInstance(ZoneSystem.LocationInstance l) =>
-            MonumentLocation.IsOurs(l.m_location) && Utils.DistanceXZ(l.m_position, position) < RemoveReach;
+        bool IsOurInstance(ZoneSystem.LocationInstance instance) =>
+            MonumentLocation.IsOurs(instance.m_location) && Utils.DistanceXZ(instance.m_position, position) < RemoveReach;
 
         foreach (List<ZoneSystem.LocationInstance> list in zoneSystem.m_locationIDCache.Values)
         {
@@ -416,7 +416,7 @@ internal static class MonumentCommands
     // The spawn monument is the planned monument nearest the spawn point, within its spawn range.
     private static Vector3? FindSpawnMonument(ZoneSystem zoneSystem, List<ZoneSystem.LocationInstance> instances)
     {
-        if (!MonumentLocation.FindSpawnCircle(zoneSystem, out ZoneSystem.LocationInstance spawnLocation))
+        if (!MonumentLocation.FindSpawnCircle(zoneSystem, out ZoneSystem.LocationInstance circle))
         {
             return null;
         }
@@ -424,11 +424,11 @@ internal static class MonumentCommands
         // best starts at that bound and shrinks with each closer instance. With a bound of 300 and
         // instances at 250 and 120, the one at 120 is returned. Because the test is <=, a later
         // instance at an equal distance replaces an earlier one.
-        MonumentLocation.GetSpawnRange(spawnLocation, out _, out float best);
+        MonumentLocation.GetSpawnRange(circle, out _, out float best);
         Vector3? spawn = null;
         foreach (ZoneSystem.LocationInstance instance in instances)
         {
-            float d = Utils.DistanceXZ(instance.m_position, spawnLocation.m_position);
+            float d = Utils.DistanceXZ(instance.m_position, circle.m_position);
             if (d <= best)
             {
                 best = d;

@@ -45,8 +45,8 @@ internal static class MonumentConvert
             case Heightmap.Biome.AshLands:
             case Heightmap.Biome.DeepNorth:
                 // The prefab is looked up by the stable hash of its name.
-                GameObject stonePrefab = ZNetScene.instance.GetPrefab(MonumentCore.GraustenPrefabName.GetStableHashCode());
-                if (stonePrefab == null)
+                GameObject graustenPrefab = ZNetScene.instance.GetPrefab(MonumentCore.GraustenPrefabName.GetStableHashCode());
+                if (graustenPrefab == null)
                 {
                     yield break; // the Grausten prefab isn't registered
                 }
@@ -54,10 +54,10 @@ internal static class MonumentConvert
                 string id = zdo.GetString(PortalMonument.IdKey, "");
 
                 // The replacement's ZDO is created here and handed to Instantiate, so the new
-                // stone starts out with the old monument's data.
-                ZDO replacement = ZDOMan.instance.CreateNewZDO(zdo.GetPosition(), stonePrefab.name.GetStableHashCode());
+                // monument starts out with the old monument's data.
+                ZDO replacement = ZDOMan.instance.CreateNewZDO(zdo.GetPosition(), graustenPrefab.name.GetStableHashCode());
                 replacement.Persistent = true;
-                replacement.SetPrefab(stonePrefab.name.GetStableHashCode());
+                replacement.SetPrefab(graustenPrefab.name.GetStableHashCode());
                 replacement.SetRotation(zdo.GetRotation());
                 replacement.Set(PortalMonument.IdKey, id);
                 replacement.Set(PortalMonument.ActivatedKey, zdo.GetBool(PortalMonument.ActivatedKey, false));
@@ -74,7 +74,7 @@ internal static class MonumentConvert
                 ZNetView.m_initZDO = replacement;
                 try
                 {
-                    clone = Object.Instantiate(stonePrefab, zdo.GetPosition(), zdo.GetRotation());
+                    clone = Object.Instantiate(graustenPrefab, zdo.GetPosition(), zdo.GetRotation());
                 }
                 finally
                 {

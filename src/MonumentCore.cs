@@ -685,18 +685,18 @@ namespace PortalMonuments
             /// </summary>
             public void AddSectorRing(float inner, float outer, float top, float bottom, float angleFrom, float angleTo, int segments, System.Random random, bool bottomFace = false)
             {
-                Vector3 P(float radius, float angle, float ay)
+                Vector3 Point(float radius, float angle, float y)
                 {
-                    return new Vector3(Mathf.Cos(angle) * radius, ay, Mathf.Sin(angle) * radius);
+                    return new Vector3(Mathf.Cos(angle) * radius, y, Mathf.Sin(angle) * radius);
                 }
 
-                float IL(int i) => Mathf.Lerp(angleFrom, angleTo, (float)i / segments);
+                float AngleAt(int i) => Mathf.Lerp(angleFrom, angleTo, (float)i / segments);
                 // The tolerance absorbs float rounding when the span is meant to be exactly 2π. A
                 // full circle keeps a seam of matching but separate first and last vertices.
                 bool isFullCircle = (angleTo - angleFrom >= Mathf.PI * 2f - 0.0001f);
                 int topStartIndex = _vertices.Count;
                 // a random texture offset per ring, so neighbouring stones don't look alike
-                Vector2 local = random != null
+                Vector2 offset = random != null
                     ? new Vector2((float)random.NextDouble(), (float)random.NextDouble())
                     : Vector2.zero;
 
@@ -704,10 +704,10 @@ namespace PortalMonuments
                 // step i uses indices 2i to 2i + 3.
                 for (int i = 0; i <= segments; i++)
                 {
-                    Vector3 innerPoint = P(inner, IL(i), top);
-                    Vector3 outerPoint = P(outer, IL(i), top);
-                    AddVertex(innerPoint, new Vector2(innerPoint.x, innerPoint.z) * 0.5f + local);
-                    AddVertex(outerPoint, new Vector2(outerPoint.x, outerPoint.z) * 0.5f + local);
+                    Vector3 innerPoint = Point(inner, AngleAt(i), top);
+                    Vector3 outerPoint = Point(outer, AngleAt(i), top);
+                    AddVertex(innerPoint, new Vector2(innerPoint.x, innerPoint.z) * 0.5f + offset);
+                    AddVertex(outerPoint, new Vector2(outerPoint.x, outerPoint.z) * 0.5f + offset);
                 }
 
                 for (int i = 0; i < segments; i++)
@@ -729,10 +729,10 @@ namespace PortalMonuments
                     int bottomStartIndex = _vertices.Count;
                     for (int i = 0; i <= segments; i++)
                     {
-                        Vector3 innerPoint = P(inner, IL(i), bottom);
-                        Vector3 outerPoint = P(outer, IL(i), bottom);
-                        AddVertex(innerPoint, new Vector2(innerPoint.x, innerPoint.z) * 0.5f + local);
-                        AddVertex(outerPoint, new Vector2(outerPoint.x, outerPoint.z) * 0.5f + local);
+                        Vector3 innerPoint = Point(inner, AngleAt(i), bottom);
+                        Vector3 outerPoint = Point(outer, AngleAt(i), bottom);
+                        AddVertex(innerPoint, new Vector2(innerPoint.x, innerPoint.z) * 0.5f + offset);
+                        AddVertex(outerPoint, new Vector2(outerPoint.x, outerPoint.z) * 0.5f + offset);
                     }
                     for (int i = 0; i < segments; i++)
                     {
@@ -746,17 +746,17 @@ namespace PortalMonuments
                     }
                 }
 
-                AddWall(outer, top, bottom, segments, IL, P, local, true);
+                AddWall(outer, top, bottom, segments, AngleAt, Point, offset, true);
                 // A sector that starts at the centre has no inner wall to show.
                 if (inner > 0f)
                 {
-                    AddWall(inner, top, bottom, segments, IL, P, local, false);
+                    AddWall(inner, top, bottom, segments, AngleAt, Point, offset, false);
                 }
 
                 if (!isFullCircle)
                 {
-                    AddEnd(inner, outer, top, bottom, angleFrom, P, local, isStart: true);
-                    AddEnd(inner, outer, top, bottom, angleTo, P, local, isStart: false);
+                    AddEnd(inner, outer, top, bottom, angleFrom, Point, offset, isStart: true);
+                    AddEnd(inner, outer, top, bottom, angleTo, Point, offset, isStart: false);
                 }
             }
 

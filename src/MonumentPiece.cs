@@ -84,11 +84,11 @@ namespace PortalMonuments
             MonumentLocation.Create(core, graustenCore);
 
             GameObject pieceObject = CreatePiece(PieceName, core, "$piece_portal_monument", "$piece_portal_monument_description");
-            GameObject graustenPiceObject = CreatePiece(GraustenPieceName, graustenCore, "$piece_portal_monument_grausten", "$piece_portal_monument_grausten_description");
+            GameObject graustenPieceObject = CreatePiece(GraustenPieceName, graustenCore, "$piece_portal_monument_grausten", "$piece_portal_monument_grausten_description");
 
             // Kept so the config change handlers can edit the registered pieces later.
             _piece = pieceObject.GetComponent<Piece>();
-            _graustenPiece = graustenPiceObject.GetComponent<Piece>();
+            _graustenPiece = graustenPieceObject.GetComponent<Piece>();
             // Applies the DisableBuilding value as it stands now; before this point the handler
             // could not reach the pieces.
             ApplyBuildable();
@@ -115,7 +115,7 @@ namespace PortalMonuments
             // The recipe is read at this moment; any later change reaches the piece only through
             // ApplyRecipe.
             AddToHammer(pieceObject, _recipe, DefaultRecipe);
-            AddToHammer(graustenPiceObject, _graustenRecipe, DefaultGraustenRecipe);
+            AddToHammer(graustenPieceObject, _graustenRecipe, DefaultGraustenRecipe);
         }
 
         private static GameObject CreatePiece(string pieceName, GameObject core, string nameKey, string descriptionKey)
@@ -125,11 +125,11 @@ namespace PortalMonuments
             piece.m_name = nameKey;
             piece.m_description = descriptionKey;
             // The icon is a render of the core; falls back to the stone pillar's icon if the render fails.
-            Piece pole = PrefabManager.Cache.GetPrefab<GameObject>("stone_pillar").GetComponent<Piece>();
+            Piece pillar = PrefabManager.Cache.GetPrefab<GameObject>("stone_pillar").GetComponent<Piece>();
             // Render can return null, in which case the stone pillar's icon is used instead.
-            piece.m_icon = MonumentIcon.Render(core) ?? pole.m_icon;
+            piece.m_icon = MonumentIcon.Render(core) ?? pillar.m_icon;
             // Same place sound as the vanilla stone pillar.
-            piece.m_placeEffect = pole.m_placeEffect;
+            piece.m_placeEffect = pillar.m_placeEffect;
             // Placement in water is refused, and the piece can be deconstructed with the hammer.
             piece.m_noInWater = true;
             piece.m_canBeRemoved = true;

@@ -26,9 +26,9 @@ namespace PortalMonuments
                 {
                     return;
                 }
-                Transform fcTrans = ___m_placementGhost.transform.Find(MonumentCore.FoundationColliderName);
-                Collider fc = fcTrans != null ? fcTrans.GetComponent<Collider>() : null;
-                if (fc != null) fc.enabled = false;
+                Transform foundation = ___m_placementGhost.transform.Find(MonumentCore.FoundationColliderName);
+                Collider foundationCollider = foundation != null ? foundation.GetComponent<Collider>() : null;
+                if (foundationCollider != null) foundationCollider.enabled = false;
             }
         }
 

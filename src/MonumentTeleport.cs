@@ -234,15 +234,15 @@ namespace PortalMonuments
             foreach (var pair in Destinations(monuments))
             {
                 biomes.TryGetValue(pair.Key, out string biome);
-                string monument = MonumentSync.GetName(pair.Key);
+                string name = MonumentSync.GetName(pair.Key);
                 // A non-empty name becomes the label with the biome as subtitle; otherwise the
                 // biome is the label, or "?" when the biome is missing too.
                 entries.Add(new MonumentListUI.Entry
                 {
                     Id = pair.Key,
                     Position = pair.Value.Position,
-                    Label = monument.Length > 0 ? monument : biome ?? "?",
-                    Subtitle = monument.Length > 0 ? biome : null
+                    Label = name.Length > 0 ? name : biome ?? "?",
+                    Subtitle = name.Length > 0 ? biome : null
                 });
             }
             // Labels Swamp, Plains #10 and Plains #9 end up in the order Plains #9, Plains #10,

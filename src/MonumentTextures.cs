@@ -250,22 +250,22 @@ namespace PortalMonuments
 
                     // Min is a union: a 20-wide column from y 30 to 53, with its top rounded by a
                     // radius-10 disc at (32, 30).
-                    float pips = Mathf.Min(BoxDistance(p, 22f, 30f, 42f, 53f), Vector2.Distance(p, new Vector2(32f, 30f)) - 10f);
-                    col = Paint(col, inner, pips, unit);
+                    float innerShape = Mathf.Min(BoxDistance(p, 22f, 30f, 42f, 53f), Vector2.Distance(p, new Vector2(32f, 30f)) - 10f);
+                    col = Paint(col, inner, innerShape, unit);
 
                     // The spiral mark, drawn over the inner shape.
                     col = Paint(col, glow, SpiralDistance(p - new Vector2(32f, 39f)) - mark, unit);
 
-                    // Max with -pips cuts the inner shape out of a larger union: a box spanning x
+                    // Max with -innerShape cuts the inner shape out of a larger union: a box spanning x
                     // 14–50 and y 28–53, plus a radius-18 disc at (32, 28). This leaves a frame
                     // around the inner shape.
-                    float ring = Mathf.Max(
+                    float frame = Mathf.Max(
                         Mathf.Min(BoxDistance(p, 14f, 28f, 50f, 53f), Vector2.Distance(p, new Vector2(32f, 28f)) - 18f),
-                        -pips);
+                        -innerShape);
                     // A grown base layer and then a shrunk edge layer give a light frame with a
                     // dark outline. Painted last, the frame covers whatever lies under it.
-                    col = Paint(col, baseCol, ring - mark, unit);
-                    col = Paint(col, edge, ring + mark, unit);
+                    col = Paint(col, baseCol, frame - mark, unit);
+                    col = Paint(col, edge, frame + mark, unit);
 
                     pixels[y * size + x] = col;
                 }
@@ -395,8 +395,8 @@ namespace PortalMonuments
                 float step = Mathf.PI / 4f;
                 // Same nearest-sector rounding as for runes, with eight 45° sectors; the index
                 // also selects the ornament.
-                int occupied = Mathf.RoundToInt(Mathf.Repeat(Mathf.PI / 2f - theta, 2f * Mathf.PI) / step) % 8;
-                float angle = Mathf.PI / 2f - occupied * step;
+                int spoke = Mathf.RoundToInt(Mathf.Repeat(Mathf.PI / 2f - theta, 2f * Mathf.PI) / step) % 8;
+                float angle = Mathf.PI / 2f - spoke * step;
 
                 // A spoke is a straight run in local space, so it is tested as one.
                 Vector2 sp = ToLocal(p, angle, 0f);
@@ -405,7 +405,7 @@ namespace PortalMonuments
                 float stick = DistanceToSegment(sp, new Vector2(0f, Hub), new Vector2(0f, 0.72f));
                 // Scale 1 keeps ornament coordinates in plain pattern units, about 0.4 to 0.77
                 // along the spoke.
-                float glyph = DistanceToShape(sp, SpokeOrnaments[occupied], 1f, 1f);
+                float glyph = DistanceToShape(sp, SpokeOrnaments[spoke], 1f, 1f);
                 // Only the nearer of stick and ornament counts, so both share one line width.
                 intensity = Mathf.Max(intensity, Glow(Mathf.Min(stick, glyph), SpokeLine, widthScale));
             }

@@ -211,10 +211,10 @@ namespace PortalMonuments
             if (string.IsNullOrEmpty(id)) _nview.ClaimOwnership();
             // From here the monument always has an id, which discovery, the activated flag and
             // travel all use.
-            string was = EnsureId();
-            if (!IsActive(was))
+            string monumentId = EnsureId();
+            if (!IsActive(monumentId))
             {
-                MonumentDiscovery.Add(was, transform.position);
+                MonumentDiscovery.Add(monumentId, transform.position);
                 MarkActivated();
                 // The animation covers the glow turning on, so this tells Update not to set the
                 // glow directly.
@@ -232,7 +232,7 @@ namespace PortalMonuments
             }
             else
             {
-                MonumentTeleport.Open(was, AllItemsAllowed);
+                MonumentTeleport.Open(monumentId, AllItemsAllowed);
             }
             return true;
         }

@@ -141,7 +141,6 @@ namespace PortalMonuments
             _block = new MaterialPropertyBlock();
             _phase = UnityEngine.Random.value * PulseSeconds;
             // The column starts hidden until the fade brings it in.
-
             _columnRenderer.enabled = false;
             // Emission starts off so no motes appear before LateUpdate decides the beam is shown.
             SetEmitting(false);
@@ -358,7 +357,7 @@ namespace PortalMonuments
                         // 19 is already the duplicated seam vertex.
                         int i1 = i0 + ringVertices;
                         indices[index++] = i0; indices[index++] = i1; indices[index++] = i0 + 1;
-                        indices[index++] = (i0 + 1); indices[index++] = i1; indices[index++] = i1 + 1;
+                        indices[index++] = i0 + 1; indices[index++] = i1; indices[index++] = i1 + 1;
                     }
                 }
             }

@@ -179,7 +179,7 @@ namespace PortalMonuments
             // face. Its 1.025 radius lies inside that stone, which ends at 1.09 minus Gap, or
             // 1.065.
             float patternY = 0.255f;
-            GameObject pattern = AddMesh(root, PatternName, CreateDisc(1.0250001f, 64),
+            GameObject pattern = AddMesh(root, PatternName, CreateDisc(1.025f, 64),
                 _patternMaterial, new Vector3(0f, patternY, 0f), false);
             pattern.SetActive(false);
 

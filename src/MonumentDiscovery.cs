@@ -92,8 +92,7 @@ namespace PortalMonuments
             Player player = Player.m_localPlayer;
             // GetKey needs ZNet.instance, so this check must come before the call to it.
             if (player == null || ZNet.instance == null) return "";
-            string value;
-            return player.m_customData.TryGetValue(GetKey(), out value) ? value : "";
+            return player.m_customData.TryGetValue(GetKey(), out string value) ? value : "";
         }
 
         private static string GetKey()

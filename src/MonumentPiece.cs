@@ -162,8 +162,7 @@ namespace PortalMonuments
         // text is set but none of its entries are valid.
         private static RequirementConfig[] BuildRequirementConfigs(ConfigEntry<string> recipe, string defaultRecipe)
         {
-            int entries;
-            List<RequirementConfig> result = ParseRecipe(recipe.Value, out entries);
+            List<RequirementConfig> result = ParseRecipe(recipe.Value, out int entries);
             // Examples: "Stone:10" gives one requirement; "Foo:5" counts one entry but yields
             // none, so the default is used; "" or " , " counts zero entries and returns an empty
             // array, making the piece free.

@@ -76,8 +76,7 @@ namespace PortalMonuments
 
             // Only SharedActivation goes into this section; every other entry shares the Portal
             // Monument section.
-            const string multiplayer = "Multiplayer";
-            SharedActivation = config.Bind(multiplayer, "SharedActivation", true, new ConfigDescription(
+            SharedActivation = config.Bind("Multiplayer", "SharedActivation", true, new ConfigDescription(
                 "If enabled, a Portal Monument activated by any player can be used and teleported to by every player in the world. "
                 + "If disabled, each player must activate a monument themselves before they can teleport to it.",
                 null, new ConfigurationManagerAttributes { IsAdminOnly = true, DispName = "Share activated monuments" }));

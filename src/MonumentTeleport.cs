@@ -293,13 +293,12 @@ namespace PortalMonuments
 
             foreach (var pair in Destinations(monuments))
             {
-                string id = pair.Key;
                 // Added with an empty name, neither saved nor checked; the icon is then replaced
                 // by the shared pin sprite.
                 Minimap.PinData pin = Minimap.instance.AddPin(pair.Value.Position, Minimap.PinType.Icon4, "", false, false);
                 pin.m_icon = PinSprite;
                 // Keyed by the pin object itself, which the click and update code compare against.
-                _targets[pin] = id;
+                _targets[pin] = pair.Key;
             }
         }
 

@@ -49,10 +49,10 @@ namespace PortalMonuments
         // The pin's mark is a spiral: r = SpiralStart + SpiralGrowth * theta.
         const float SpiralStart = 1f;
         /// <summary>
-        /// With these values the spiral starts at radius 1, and after two turns it ends at 1 +
-        /// SpiralGrowth × 4π ≈ 7.4 pin units.
+        /// With these values the spiral starts at radius 1 and grows 3.2 pin units a turn, so after
+        /// two turns it ends at 1 + SpiralGrowth × 4π = 7.4 pin units.
         /// </summary>
-        const float SpiralGrowth = 0.5092958f;
+        const float SpiralGrowth = 3.2f / (2f * Mathf.PI);
         const float SpiralTurns = 2f;
         const float LineWidthScale = 2.5f;
 

@@ -218,7 +218,7 @@ namespace PortalMonuments
                 MarkActivated();
                 // The animation covers the glow turning on, so this tells Update not to set the
                 // glow directly.
-                _glowChecked = true; // the animation covers the glow turning on
+                _glowChecked = true;
                 MonumentCore.ActivateSound?.Create(transform.position, Quaternion.identity);
                 // Any animation still running is stopped and its mesh restored before a new one
                 // begins.
@@ -299,7 +299,7 @@ namespace PortalMonuments
                 light.intensity = _lightIntensity * sweep;
                 // Called every frame, so the hum starts on the first frame and keeps playing
                 // during the animation.
-                SetGlow(true); // keeps the humming going alongside the animation
+                SetGlow(true);
                 yield return null;
             }
             // Cleared first so StopAnimation restores the mesh and light without stopping this

@@ -506,7 +506,7 @@ namespace PortalMonuments
         /// </summary>
         private static Heightmap.Biome ParseBiomes()
         {
-            Heightmap.Biome biomes = (Heightmap.Biome)0;
+            Heightmap.Biome biomes = Heightmap.Biome.None;
             foreach (string part in Biomes.Value.Split(','))
             {
                 string name = part.Trim();
